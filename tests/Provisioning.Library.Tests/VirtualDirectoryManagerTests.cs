@@ -4,7 +4,8 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Provisioning.Library.IIS;
 using Xunit;
-using Type = Provisioning.Library.IIS.VirtualDirectoryManager.VirtualDirectoryType;
+using VirtualDirectoryType = Provisioning.Library.IIS.VirtualDirectoryManager.VirtualDirectoryType;
+using VirtualFolderType = Provisioning.Library.IIS.VirtualDirectoryManager.VirtualFolderType;
 
 namespace Provisioning.Library.Tests
 {
@@ -28,7 +29,7 @@ namespace Provisioning.Library.Tests
         [Fact]
         public void CreateVirtualDirectory_Web_MakesApplicationOnAspNet2()
         {
-            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "shop", Type.Web);
+            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "shop", VirtualDirectoryType.Web);
 
             var shop = new DirectoryEntry(Site + "/shop");
             Assert.Equal("IIsWebVirtualDir", shop.SchemaClassName);
@@ -44,7 +45,7 @@ namespace Provisioning.Library.Tests
         [Fact]
         public void CreateVirtualDirectory_Ftp_IsNoApplication()
         {
-            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "files", Type.FTP);
+            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "files", VirtualDirectoryType.FTP);
 
             var files = new DirectoryEntry("IIS://localhost/MSFTPSVC/1/Root/files");
             Assert.Equal(Folder, files.Properties["Path"].Value);
@@ -55,9 +56,9 @@ namespace Provisioning.Library.Tests
         [Fact]
         public void CreateVirtualDirectory_UnderParentFolder()
         {
-            VirtualDirectoryManager.CreateVirtualFolder("localhost", "1", Folder, "blog", VirtualDirectoryManager.VirtualFolderType.Web);
+            VirtualDirectoryManager.CreateVirtualFolder("localhost", "1", Folder, "blog", VirtualFolderType.Web);
 
-            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "admin", Type.Web, "blog");
+            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "admin", VirtualDirectoryType.Web, "blog");
 
             Assert.Equal("/LM/W3SVC/1/Root/blog/admin", new DirectoryEntry(Site + "/blog/admin").Properties["AppRoot"].Value);
         }
@@ -65,7 +66,7 @@ namespace Provisioning.Library.Tests
         [Fact]
         public void CreateVirtualDirectory_MissingPhysicalPath_Throws()
         {
-            var exception = Assert.Throws<ProvisioningException>(() => VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Path.Combine(Folder, Guid.NewGuid().ToString()), "lost", Type.Web));
+            var exception = Assert.Throws<ProvisioningException>(() => VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Path.Combine(Folder, Guid.NewGuid().ToString()), "lost", VirtualDirectoryType.Web));
 
             Assert.Equal("Virtual directory creation failed.", exception.Message);
             Assert.IsType<DirectoryNotFoundException>(exception.InnerException);
@@ -75,28 +76,28 @@ namespace Provisioning.Library.Tests
         [Fact]
         public void CreateVirtualFolder_SetsPathWithoutApplication()
         {
-            VirtualDirectoryManager.CreateVirtualFolder("localhost", "1", Folder, "images", VirtualDirectoryManager.VirtualFolderType.Web);
+            VirtualDirectoryManager.CreateVirtualFolder("localhost", "1", Folder, "images", VirtualFolderType.Web);
 
             var images = new DirectoryEntry(Site + "/images");
             Assert.Equal(Folder, images.Properties["Path"].Value);
             Assert.Null(images.Properties["AppRoot"].Value);
-            var exception = Assert.Throws<ProvisioningException>(() => VirtualDirectoryManager.CreateVirtualFolder("localhost", "9", Folder, "images", VirtualDirectoryManager.VirtualFolderType.Web));
+            var exception = Assert.Throws<ProvisioningException>(() => VirtualDirectoryManager.CreateVirtualFolder("localhost", "9", Folder, "images", VirtualFolderType.Web));
             Assert.Equal("Virtual folder creation failed.", exception.Message);
         }
 
         [Fact]
         public void DeleteVirtualDirectory_RemovesIt()
         {
-            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "old", Type.Web);
-            VirtualDirectoryManager.CreateVirtualFolder("localhost", "1", Folder, "archive", VirtualDirectoryManager.VirtualFolderType.Web);
-            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "old", Type.Web, "archive");
+            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "old", VirtualDirectoryType.Web);
+            VirtualDirectoryManager.CreateVirtualFolder("localhost", "1", Folder, "archive", VirtualFolderType.Web);
+            VirtualDirectoryManager.CreateVirtualDirectory("localhost", "1", Folder, "old", VirtualDirectoryType.Web, "archive");
 
-            VirtualDirectoryManager.DeleteVirtualDirectory("localhost", "1", "old", Type.Web);
-            VirtualDirectoryManager.DeleteVirtualDirectory("localhost", "1", "old", Type.Web, "archive");
+            VirtualDirectoryManager.DeleteVirtualDirectory("localhost", "1", "old", VirtualDirectoryType.Web);
+            VirtualDirectoryManager.DeleteVirtualDirectory("localhost", "1", "old", VirtualDirectoryType.Web, "archive");
 
             Assert.Throws<COMException>(() => new DirectoryEntry(Site + "/old").SchemaClassName);
             Assert.Throws<COMException>(() => new DirectoryEntry(Site + "/archive/old").SchemaClassName);
-            var exception = Assert.Throws<ProvisioningException>(() => VirtualDirectoryManager.DeleteVirtualDirectory("localhost", "1", "old", Type.Web));
+            var exception = Assert.Throws<ProvisioningException>(() => VirtualDirectoryManager.DeleteVirtualDirectory("localhost", "1", "old", VirtualDirectoryType.Web));
             Assert.Equal("Virtual folder deletion failed.", exception.Message);
         }
 
