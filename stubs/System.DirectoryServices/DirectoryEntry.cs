@@ -94,7 +94,8 @@ namespace System.DirectoryServices
                     node.Properties["userPassword"].Value = args[0];
                     return null;
                 case "IsMember":
-                    return node.Properties["member"].Cast<string>().Any(member => string.Equals(member, MemberDN(args[0]), StringComparison.OrdinalIgnoreCase));
+                    var memberDN = MemberDN(args[0]);
+                    return node.Properties["member"].Cast<string>().Any(member => string.Equals(member, memberDN, StringComparison.OrdinalIgnoreCase));
                 case "Add":
                     node.Properties["member"].Add(MemberDN(args[0]));
                     return null;
