@@ -34,6 +34,16 @@ namespace Provisioning.Library.Tests
         }
 
         [Fact]
+        public void CreateTenantUnit_GivesEachAdminItsOwnPassword()
+        {
+            ADAMManager.CreateTenantUnit(Partition, "OU=Tailspin");
+            ADAMManager.CreateTenantUnit(Partition, "OU=Wingtip");
+
+            Assert.NotEqual(new DirectoryEntry(Server + "CN=admin,OU=Users,OU=Tailspin,O=Tenants").Properties["userPassword"].Value,
+                new DirectoryEntry(Server + "CN=admin,OU=Users,OU=Wingtip,O=Tenants").Properties["userPassword"].Value);
+        }
+
+        [Fact]
         public void CreateTenantUnit_ExistingTenant_ThrowsWithDirectoryError()
         {
             ADAMManager.CreateTenantUnit(Partition, "OU=Northwind");

@@ -1,5 +1,6 @@
 using System;
 using System.DirectoryServices;
+using System.Security.Cryptography;
 using Provisioning.Library.Properties;
 
 namespace Provisioning.Library.ADAM
@@ -25,7 +26,12 @@ namespace Provisioning.Library.ADAM
                 var ldapServer = new DirectoryEntry(ldapPath);
                 var tenantOUEntry = CreateOU(tenantOUDistinguishedName, "No description provided", ldapServer);
                 var userOUEntry = CreateOU("OU=Users", "Users", tenantOUEntry);
-                CreateUser("CN=admin", string.Format("admin@{0}", tenantName), "<DEFAULT_ADMIN_PASSWORD>", string.Format("admin@{0}.com", tenantName), "60000", userOUEntry);
+                var adminPassword = new byte[16];
+                using (var random = new RNGCryptoServiceProvider())
+                {
+                    random.GetBytes(adminPassword);
+                }
+                CreateUser("CN=admin", string.Format("admin@{0}", tenantName), Convert.ToBase64String(adminPassword), string.Format("admin@{0}.com", tenantName), "60000", userOUEntry);
             }
             catch (Exception exception)
             {
