@@ -42,7 +42,7 @@ namespace Provisioning.Library.ADAM
         public static void CreateTenantUnit(string ldapPath, string tenantOUDistinguishedName, string ouDescription)
         {
             DirectoryEntry ldapServer = new DirectoryEntry(ldapPath);
-            var tenantOUEntry = CreateOU(tenantOUDistinguishedName, ouDescription, ldapServer);
+            CreateOU(tenantOUDistinguishedName, ouDescription, ldapServer);
         }
 
         public static DirectoryEntry CreateOU(string ouDistinguishedName, string ouDescription, DirectoryEntry parentDE)
@@ -67,14 +67,14 @@ namespace Provisioning.Library.ADAM
             return ou;
         }
 
-        public static DirectoryEntry CreateUser(string userDistinguishedName, string cpn, string password, string email, string instancePort, DirectoryEntry parentDE)
+        public static DirectoryEntry CreateUser(string userDistinguishedName, string userPrincipalName, string password, string email, string instancePort, DirectoryEntry parentDE)
         {
             DirectoryEntry user = parentDE.Children.Add(userDistinguishedName, "user");
             user.CommitChanges();
             user.Invoke("SetOption", new object[] { ADS_OPTION_PASSWORD_PORTNUMBER, int.Parse(instancePort) });
             user.Invoke("SetOption", new object[] { ADS_OPTION_PASSWORD_METHOD, ADS_PASSWORD_ENCODE_CLEAR });
             user.Invoke("SetPassword", new object[] { password });
-            user.Properties["userPrincipalName"].Value = cpn;
+            user.Properties["userPrincipalName"].Value = userPrincipalName;
             user.Properties["mail"].Value = email;
             user.Properties["msDS-UserAccountDisabled"].Value = "FALSE";
             user.CommitChanges();
