@@ -107,8 +107,8 @@ namespace Provisioning.Library.IIS
             {
                 DirectoryEntry iisParentFolder = (directoryType == VirtualDirectoryType.Web) ? new DirectoryEntry("IIS://" + iisServerAddress + "/W3SVC/" + websiteId + "/Root")
                     : new DirectoryEntry("IIS://" + iisServerAddress + "/MSFTPSVC/" + websiteId + "/Root");
-                DirectoryEntries diChild = iisParentFolder.Children;
-                diChild.Remove(diChild.Find(virtualDirectoryName, iisParentFolder.SchemaClassName.ToString()));
+                DirectoryEntries iisVDirOrFolders = iisParentFolder.Children;
+                iisVDirOrFolders.Remove(iisVDirOrFolders.Find(virtualDirectoryName, iisParentFolder.SchemaClassName.ToString()));
                 iisParentFolder.CommitChanges();
             }
             catch (Exception exception)
@@ -117,14 +117,14 @@ namespace Provisioning.Library.IIS
             }
         }
 
-        public static void DeleteVirtualDirectory(string iisServerAddress, string webSiteId, string virtualDirectoryName, VirtualDirectoryType directoryType, string parentFolder)
+        public static void DeleteVirtualDirectory(string iisServerAddress, string websiteId, string virtualDirectoryName, VirtualDirectoryType directoryType, string parentFolder)
         {
             try
             {
-                DirectoryEntry iisParentFolder = (directoryType == VirtualDirectoryType.Web) ? new DirectoryEntry("IIS://" + iisServerAddress + "/W3SVC/" + webSiteId + "/Root/" + parentFolder)
-                                                     : new DirectoryEntry("IIS://" + iisServerAddress + "/MSFTPSVC/" + webSiteId + "/Root/" + parentFolder);
-                DirectoryEntries diChild = iisParentFolder.Children;
-                diChild.Remove(diChild.Find(virtualDirectoryName, iisParentFolder.SchemaClassName.ToString()));
+                DirectoryEntry iisParentFolder = (directoryType == VirtualDirectoryType.Web) ? new DirectoryEntry("IIS://" + iisServerAddress + "/W3SVC/" + websiteId + "/Root/" + parentFolder)
+                                                     : new DirectoryEntry("IIS://" + iisServerAddress + "/MSFTPSVC/" + websiteId + "/Root/" + parentFolder);
+                DirectoryEntries iisVDirOrFolders = iisParentFolder.Children;
+                iisVDirOrFolders.Remove(iisVDirOrFolders.Find(virtualDirectoryName, iisParentFolder.SchemaClassName.ToString()));
                 iisParentFolder.CommitChanges();
             }
             catch (Exception exception)
@@ -137,13 +137,13 @@ namespace Provisioning.Library.IIS
         {
             PropertyValueCollection propValue = virtualDirectory.Properties["ScriptMaps"];
             ArrayList arrList = new ArrayList();
-            string peoVersion = "2.0.50727";
+            string aspNetVersion = "2.0.50727";
             var regEx = new Regex(@"(?<=\\v)\d{1}\.\d{1}\.\d{1,5}(?=\\)");
             foreach (var val in propValue)
             {
                 var value = (string)val;
                 if (value.Contains("Framework"))
-                    arrList.Add(regEx.Replace(value, peoVersion));
+                    arrList.Add(regEx.Replace(value, aspNetVersion));
                 else
                     arrList.Add(value);
             }
