@@ -27,7 +27,7 @@ namespace Provisioning.Library.IIS
             {
                 DirectoryEntry iisParentFolder = (directoryType == VirtualDirectoryType.Web) ? new DirectoryEntry("IIS://" + iisServerAddress + "/W3SVC/" + websiteId + "/Root") : new DirectoryEntry("IIS://" + iisServerAddress + "/MSFTPSVC/" + websiteId + "/Root");
                 DirectoryEntries iisVDirOrFolders = iisParentFolder.Children;
-                DirectoryEntry iisVDirOrFolder = iisVDirOrFolders.Add(virtualDirectoryName, iisParentFolder.SchemaClassName.ToString());
+                DirectoryEntry iisVDirOrFolder = iisVDirOrFolders.Add(virtualDirectoryName, iisParentFolder.SchemaClassName);
                 iisVDirOrFolder.CommitChanges();
                 if (!Directory.Exists(websitePhysicalPath))
                     throw new DirectoryNotFoundException(Constants.VDirPhysicalPathFailed);
@@ -54,7 +54,7 @@ namespace Provisioning.Library.IIS
             {
                 DirectoryEntry iisParentFolder = (directoryType == VirtualDirectoryType.Web) ? new DirectoryEntry("IIS://" + iisServerAddress + "/W3SVC/" + websiteId + "/Root/" + parentFolder) : new DirectoryEntry("IIS://" + iisServerAddress + "/MSFTPSVC/" + websiteId + "/Root/" + parentFolder);
                 DirectoryEntries iisVDirOrFolders = iisParentFolder.Children;
-                DirectoryEntry iisVDirOrFolder = iisVDirOrFolders.Add(virtualDirectoryName, iisParentFolder.SchemaClassName.ToString());
+                DirectoryEntry iisVDirOrFolder = iisVDirOrFolders.Add(virtualDirectoryName, iisParentFolder.SchemaClassName);
                 iisVDirOrFolder.CommitChanges();
                 if (!Directory.Exists(websitePhysicalPath))
                     throw new DirectoryNotFoundException(Constants.VDirPhysicalPathFailed);
@@ -81,7 +81,7 @@ namespace Provisioning.Library.IIS
             {
                 DirectoryEntry iisParentFolder = (folderType == VirtualFolderType.Web) ? new DirectoryEntry("IIS://" + iisServerAddress + "/W3SVC/" + websiteId + "/Root") : new DirectoryEntry("IIS://" + iisServerAddress + "/MSFTPSVC/" + websiteId + "/Root");
                 DirectoryEntries iisVDirOrFolders = iisParentFolder.Children;
-                DirectoryEntry iisVDirOrFolder = iisVDirOrFolders.Add(virtualFolderName, iisParentFolder.SchemaClassName.ToString());
+                DirectoryEntry iisVDirOrFolder = iisVDirOrFolders.Add(virtualFolderName, iisParentFolder.SchemaClassName);
                 iisVDirOrFolder.CommitChanges();
                 if (!Directory.Exists(folderPhysicalPath))
                     throw new DirectoryNotFoundException(Constants.VDirPhysicalPathFailed);
@@ -108,7 +108,7 @@ namespace Provisioning.Library.IIS
                 DirectoryEntry iisParentFolder = (directoryType == VirtualDirectoryType.Web) ? new DirectoryEntry("IIS://" + iisServerAddress + "/W3SVC/" + websiteId + "/Root")
                     : new DirectoryEntry("IIS://" + iisServerAddress + "/MSFTPSVC/" + websiteId + "/Root");
                 DirectoryEntries iisVDirOrFolders = iisParentFolder.Children;
-                iisVDirOrFolders.Remove(iisVDirOrFolders.Find(virtualDirectoryName, iisParentFolder.SchemaClassName.ToString()));
+                iisVDirOrFolders.Remove(iisVDirOrFolders.Find(virtualDirectoryName, iisParentFolder.SchemaClassName));
                 iisParentFolder.CommitChanges();
             }
             catch (Exception exception)
@@ -124,7 +124,7 @@ namespace Provisioning.Library.IIS
                 DirectoryEntry iisParentFolder = (directoryType == VirtualDirectoryType.Web) ? new DirectoryEntry("IIS://" + iisServerAddress + "/W3SVC/" + websiteId + "/Root/" + parentFolder)
                                                      : new DirectoryEntry("IIS://" + iisServerAddress + "/MSFTPSVC/" + websiteId + "/Root/" + parentFolder);
                 DirectoryEntries iisVDirOrFolders = iisParentFolder.Children;
-                iisVDirOrFolders.Remove(iisVDirOrFolders.Find(virtualDirectoryName, iisParentFolder.SchemaClassName.ToString()));
+                iisVDirOrFolders.Remove(iisVDirOrFolders.Find(virtualDirectoryName, iisParentFolder.SchemaClassName));
                 iisParentFolder.CommitChanges();
             }
             catch (Exception exception)
@@ -139,9 +139,8 @@ namespace Provisioning.Library.IIS
             ArrayList arrList = new ArrayList();
             string aspNetVersion = "2.0.50727";
             var regEx = new Regex(@"(?<=\\v)\d{1}\.\d{1}\.\d{1,5}(?=\\)");
-            foreach (var val in propValue)
+            foreach (string value in propValue)
             {
-                var value = (string)val;
                 if (value.Contains("Framework"))
                     arrList.Add(regEx.Replace(value, aspNetVersion));
                 else

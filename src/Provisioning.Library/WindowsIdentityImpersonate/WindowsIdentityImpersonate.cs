@@ -75,7 +75,6 @@ namespace Provisioning.Library
 
         private bool ImpersonateValidUser(String userName, String domain, String password)
         {
-            WindowsIdentity tempWindowsIdentity;
             var token = IntPtr.Zero;
             var tokenDuplicate = IntPtr.Zero;
             try
@@ -84,8 +83,7 @@ namespace Provisioning.Library
                 {
                     if (NativeMethods.DuplicateToken(token, 2, ref tokenDuplicate))
                     {
-                        tempWindowsIdentity = new WindowsIdentity(tokenDuplicate);
-                        impersonationContext = tempWindowsIdentity.Impersonate();
+                        impersonationContext = new WindowsIdentity(tokenDuplicate).Impersonate();
                         if (impersonationContext != null)
                         {
                             return true;
